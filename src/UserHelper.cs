@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.UI.WebControls;
 
 using System.Web.SessionState;
-using Zalvatro.Entity;
 using System.Xml.Serialization;
 
 public class UserHelper

@@ -348,7 +348,6 @@ end
 
         if (displayname == "") displayname = username;
         if (avtor == "") avtor = "images/avtor.jpg";
-        password = Helper.Encrypt(password);
         string sql = @"
 
 if(not exists(select * from users_users where username=@username))
@@ -403,7 +402,7 @@ end
 
         SqlParameter[] parms ={ 
                               new SqlParameter ("@username",username),
-                              new SqlParameter("@password",password),
+                              new SqlParameter("@password",Helper.Encrypt(password)),
                               new SqlParameter("@displayname",displayname),
                               new SqlParameter("@office" ,office), 
                               new SqlParameter ("@fax" ,fax), 
