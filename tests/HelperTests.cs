@@ -49,7 +49,7 @@ public class HelperTests
         WebHost.Request();
         Assert.True(File.Exists(Helper.GetMapPath("~/app_data/ad.xml")));
         HttpContext.Current = null;
-        Assert.True(File.Exists(Helper.GetMapPath("/site/app_data/ad.xml")));
+        Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app_data\\ad.xml"), Helper.GetMapPath("/site/app_data/ad.xml"));
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public static class WebHost
     /// <summary>
     /// The site folder, with a trailing /
     /// </summary>
-    public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+    public static readonly string Root = System.IO.Path.GetDirectoryName(typeof(WebHost).Assembly.Location) + "/";
 
     static WebHost()
     {
