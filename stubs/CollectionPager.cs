@@ -53,7 +53,7 @@ namespace SiteUtils
         /// <summary>
         /// The page number the request asks for, 1 when it asks for none
         /// </summary>
-        public int CurrentPage
+        private int CurrentPage
         {
             get
             {

@@ -103,7 +103,7 @@ public class DatabaseTests
         int fay = Register("look_fay", "pw", "Look");
         Register("look_gus", "pw", "Other");
         Assert.Equal(new[] { "look_eve", "look_fay", "look_gus" }, Names(UsersHelper.GetAllUsers("look_").Tables[0]));
-        Assert.Equal(new[] { "look_fay" }, Names(UsersHelper.GetAllUsers("OK_F").Tables[0]));
+        Assert.Equal(new[] { "look_fay" }, Names(UsersHelper.GetAllUsers("FAYLOOK_").Tables[0]));
         Assert.True(UsersHelper.GetAllUsers().Tables[0].Rows.Count >= 3);
         Assert.Equal(new[] { "look_fay" }, Names(UsersHelper.GetMyDeptStaff(eve)));
         Assert.Equal(new[] { "look_eve", "look_fay" }, Names(UsersHelper.GetUsersByDept("look").Tables[0]).OrderBy(n => n));
