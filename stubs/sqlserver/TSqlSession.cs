@@ -451,7 +451,19 @@ public class TSqlSession : IDisposable
             return;
         }
         string name = t[a].Text.ToLowerInvariant();
-        List<string> argNames = new List<string>();
+        Procedure procedure = null;
+        lock (Procedures)
+        {
+            if (name != "sp_executesql" && !Procedures.TryGetValue(name, out procedure))
+            {
+                throw new TSqlException("Could not find stored procedure '" + t[a].Text + "'.");
+            }
+        }
+        Dictionary<string, object> callee = new Dictionary<string, object>();
+        foreach (string parameter in procedure != null ? procedure.Parameters : new List<string>())
+        {
+            callee[parameter] = null;
+        }
         List<object> values = new List<object>();
         Dictionary<string, string> outputs = new Dictionary<string, string>();
         int start = a + 1;
@@ -465,14 +477,10 @@ public class TSqlSession : IDisposable
             {
                 depth--;
             }
-            else if (i == e || (depth == 0 && t[i].IsSymbol(",")))
+            else if (i > start && (i == e || (depth == 0 && t[i].IsSymbol(","))))
             {
-                if (i == start)
-                {
-                    break;
-                }
                 int last = i;
-                string argName = null;
+                string argName = procedure != null && values.Count < procedure.Parameters.Count ? procedure.Parameters[values.Count] : null;
                 if (t[start].Kind == 'p' && t[start + 1].IsSymbol("="))
                 {
                     argName = t[start].Text.ToLowerInvariant();
@@ -481,56 +489,22 @@ public class TSqlSession : IDisposable
                 if (t[last - 1].Is("output") || t[last - 1].Is("out"))
                 {
                     last--;
-                    outputs[argName ?? "#" + values.Count] = t[start].Text.ToLowerInvariant();
+                    outputs[argName] = t[start].Text.ToLowerInvariant();
                 }
-                argNames.Add(argName);
                 values.Add(Evaluate(t, start, last, vars));
+                if (argName != null)
+                {
+                    callee[argName] = values[values.Count - 1];
+                }
                 start = i + 1;
             }
         }
-
-        Dictionary<string, object> callee = new Dictionary<string, object>();
-        List<SqlToken> body;
-        if (name == "sp_executesql")
+        List<SqlToken> body = procedure != null ? procedure.Body : Tokenize(Convert.ToString(values[0]));
+        foreach (SqlToken k in procedure != null || values.Count < 2 ? new List<SqlToken>() : Tokenize(Convert.ToString(values[1])))
         {
-            body = Tokenize(Convert.ToString(values[0]));
-            foreach (SqlToken k in Tokenize(values.Count > 1 ? Convert.ToString(values[1]) : ""))
+            if (k.Kind == 'p' && !callee.ContainsKey(k.Text.ToLowerInvariant()))
             {
-                if (k.Kind == 'p')
-                {
-                    callee[k.Text.ToLowerInvariant()] = null;
-                }
-            }
-        }
-        else
-        {
-            Procedure procedure;
-            if (!Procedures.TryGetValue(name, out procedure))
-            {
-                throw new TSqlException("Could not find stored procedure '" + t[a].Text + "'.");
-            }
-            body = procedure.Body;
-            for (int j = 0; j < procedure.Parameters.Count; j++)
-            {
-                callee[procedure.Parameters[j]] = null;
-                if (j < argNames.Count && argNames[j] == null)
-                {
-                    callee[procedure.Parameters[j]] = values[j];
-                    argNames[j] = procedure.Parameters[j];
-                    string output;
-                    if (outputs.TryGetValue("#" + j, out output))
-                    {
-                        outputs.Remove("#" + j);
-                        outputs[argNames[j]] = output;
-                    }
-                }
-            }
-        }
-        for (int j = 0; j < argNames.Count; j++)
-        {
-            if (argNames[j] != null)
-            {
-                callee[argNames[j]] = values[j];
+                callee[k.Text.ToLowerInvariant()] = null;
             }
         }
         RunNested(body, callee);
