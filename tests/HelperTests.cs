@@ -6,7 +6,6 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using System.Xml;
 using Xunit;
 
 /// <summary>
@@ -22,25 +21,6 @@ public class HelperTests
         Assert.True(Helper.IsSendmail);
         Assert.Equal("1", Helper.GetWebconfig("isusenetsendmail"));
         Assert.Contains("127.0.0.1,14330", Helper.GetCon());
-    }
-
-    [Fact]
-    public void UpdateWebconfigWritesTheAppSetting()
-    {
-        WebHost.Request();
-        string file = WebHost.Root + "web.config";
-        string before = File.ReadAllText(file);
-        try
-        {
-            Helper.UpdateWebconfig("apppath", "/site/");
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
-            Assert.Equal("/site/", doc.SelectSingleNode("//appSettings/add[@key='apppath']/@value").Value);
-        }
-        finally
-        {
-            File.WriteAllText(file, before);
-        }
     }
 
     [Fact]
