@@ -7,7 +7,11 @@ cd "$(dirname "$0")"
 dotnet build src -nologo -v q
 start_services
 export MONO_IOMAP=all
-fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
+# Mono's LDAP client, behind System.DirectoryServices, now and then throws from a connection's finalizer,
+# which ends the host; a copy of the host whose .exe.config sets legacyUnhandledExceptionPolicy goes on.
+cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe "$RUN/"
+sed 's|</configuration>|<runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime></configuration>|' /usr/lib/mono/4.5/fastcgi-mono-server4.exe.config > "$RUN/fastcgi-mono-server4.exe.config"
+mono "$RUN/fastcgi-mono-server4.exe" /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
 PIDS+=($!)
 sed -e "s|@RUN@|$RUN|g" -e "s|@ROOT@|$ROOT|g" nginx.conf > "$RUN/nginx.conf"
 nginx -e "$RUN/nginx-error.log" -p "$RUN" -c "$RUN/nginx.conf" &
