@@ -9,8 +9,9 @@ start_services
 export MONO_IOMAP=all
 # Mono's LDAP client, behind System.DirectoryServices, now and then throws from a connection's finalizer,
 # which ends the host; a copy of the host whose .exe.config sets legacyUnhandledExceptionPolicy goes on.
-cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe "$RUN/"
-sed 's|</configuration>|<runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime></configuration>|' /usr/lib/mono/4.5/fastcgi-mono-server4.exe.config > "$RUN/fastcgi-mono-server4.exe.config"
+HOST=/usr/lib/mono/4.5/fastcgi-mono-server4.exe
+cp "$HOST" "$RUN/"
+sed 's|</configuration>|<runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime></configuration>|' "$HOST.config" > "$RUN/fastcgi-mono-server4.exe.config"
 mono "$RUN/fastcgi-mono-server4.exe" /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
 PIDS+=($!)
 sed -e "s|@RUN@|$RUN|g" -e "s|@ROOT@|$ROOT|g" nginx.conf > "$RUN/nginx.conf"
