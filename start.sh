@@ -9,10 +9,11 @@ start_services
 export MONO_IOMAP=all
 # Mono's LDAP client, behind System.DirectoryServices, now and then throws from a connection's finalizer,
 # which ends the host; a copy of the host whose .exe.config sets legacyUnhandledExceptionPolicy goes on.
+# Closing one can also abort Mono itself, so the host starts again whenever it ends, in .run/ for its crash files.
 HOST=/usr/lib/mono/4.5/fastcgi-mono-server4.exe
 cp "$HOST" "$RUN/"
 sed 's|</configuration>|<runtime><legacyUnhandledExceptionPolicy enabled="1" /></runtime></configuration>|' "$HOST.config" > "$RUN/fastcgi-mono-server4.exe.config"
-mono "$RUN/fastcgi-mono-server4.exe" /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
+(cd "$RUN"; trap 'kill $!; exit' TERM; while :; do mono "$RUN/fastcgi-mono-server4.exe" /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 >> "$RUN/fastcgi.log" 2>&1 & wait $! || :; done) &
 PIDS+=($!)
 sed -e "s|@RUN@|$RUN|g" -e "s|@ROOT@|$ROOT|g" nginx.conf > "$RUN/nginx.conf"
 nginx -e "$RUN/nginx-error.log" -p "$RUN" -c "$RUN/nginx.conf" &
