@@ -45,7 +45,8 @@ CREATE TABLE users_dept (
 CREATE TABLE users_getpwd (
     uid int NOT NULL,
     display int NOT NULL,
-    createdate datetime NOT NULL DEFAULT getdate()
+    createdate datetime NOT NULL DEFAULT getdate(),
+    tries int NOT NULL DEFAULT 0
 )
 GO
 

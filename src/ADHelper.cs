@@ -103,15 +103,19 @@ public class ADHelper
                     adinfo.Office = GetProperty(oResult, "physicalDeliveryOfficeName");
                     adinfo.Tel = GetProperty(oResult, "telephoneNumber");
                     adinfo.Email = GetProperty(oResult, "mail");
-                    adinfo.Fax = GetProperty(oResult, "Fax");
+                    adinfo.Fax = GetProperty(oResult, "facsimileTelephoneNumber");
                     adinfo.Username = GetProperty(oResult, "sAMAccountname");
-                    adinfo.City = GetProperty(oResult, "City");
+                    adinfo.City = GetProperty(oResult, "l");
                     adinfo.Title = GetProperty(oResult, "Title");
                     adinfo.Department = GetProperty(oResult, "Department");
                     adinfo.Company = GetProperty(oResult, "Company");
+                    ds.Dispose();
+                    aEntry.Dispose();
                     return adinfo;
 
                 }
+                ds.Dispose();
+                aEntry.Dispose();
             }
         }
 
@@ -182,9 +186,9 @@ public class ADHelper
                                 adinfo.Office = GetProperty(oResult, "physicalDeliveryOfficeName");
                                 adinfo.Tel = GetProperty(oResult, "telephoneNumber");
                                 adinfo.Email = GetProperty(oResult, "mail");
-                                adinfo.Fax = GetProperty(oResult, "Fax");
+                                adinfo.Fax = GetProperty(oResult, "facsimileTelephoneNumber");
                                 adinfo.Username = GetProperty(oResult, "sAMAccountname");
-                                adinfo.City = GetProperty(oResult, "City");
+                                adinfo.City = GetProperty(oResult, "l");
                                 adinfo.Title = GetProperty(oResult, "Title");
                                 adinfo.Department = GetProperty(oResult, "Department");
                                 adinfo.Company = GetProperty(oResult, "Company");
@@ -196,7 +200,10 @@ public class ADHelper
                             }
 
                         }
+                        users.Dispose();
                     }
+                    ds.Dispose();
+                    aEntry.Dispose();
                 }
             }
 

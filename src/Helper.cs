@@ -103,7 +103,7 @@ SET @PageSize = " + pagesize + @"
 
 SET @TotalNum = " + totalnum + @" 
 
-SET @Sql=N'" + exesql + @"'  
+SET @Sql=N'" + exesql.Replace("'", "''") + @"'  
          
 EXEC sp_preparecustomPage @Sql,@CurrentPageNo,@PageSize,@TotalNum OUTPUT  
 
@@ -226,6 +226,7 @@ SELECT @TotalNum
         xmlReader.XmlResolver = null;
         DataSet ds = new DataSet("ds");
         ds.ReadXml(xmlReader);
+        xmlReader.Close();
         DataTable dt = ds.Tables[0];
         DataTableReader dr = dt.CreateDataReader();
         while (dr.Read())
@@ -351,7 +352,11 @@ SELECT @TotalNum
         string str = "";
         if (value == null)
         {
-            str = WebConfigurationManager.AppSettings[key].ToString();
+            str = WebConfigurationManager.AppSettings[key];
+            if (str == null)
+            {
+                return null;
+            }
             HttpContext.Current.Cache.Insert(key, str);
             value = str;
 
@@ -912,7 +917,7 @@ SELECT @TotalNum
         email = email.Replace("，", ";").Replace(",", ";").Replace("；", ";").Replace("\r\n", ";").Trim();
         foreach (string s in email.Split(';'))
         {
-            if (s.Contains("@") && s.Contains(".") && !emaillist.ToLower().Contains((s + ";").ToLower()))
+            if (s.Contains("@") && s.Contains(".") && !(";" + emaillist).ToLower().Contains((";" + s + ";").ToLower()))
             {
                 emaillist = emaillist + s + ";";
             }
@@ -1033,9 +1038,12 @@ SELECT @TotalNum
             message.IsBodyHtml = true;
             message.Body = content;
             smtpclient.Send(message);
+            message.Dispose();
+            smtpclient.Dispose();
         }
         catch (Exception e)
         {
+            throw;
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Web;
+using System.Web.Security;
 using System.Web.UI.WebControls;
 
 using System.Web.SessionState;
@@ -126,7 +127,7 @@ public class UserHelper
             }
             if (System.Web.HttpContext.Current.Request.Cookies["userinfo"] != null)
             {
-                return int.Parse(System.Web.HttpContext.Current.Request.Cookies["userinfo"]["userid"]);
+                return TicketUserId;
             }
             return -1;
               
@@ -184,12 +185,40 @@ public class UserHelper
     {
         get
         {
-             if (System.Web.HttpContext.Current.Request.Cookies["userinfo"] != null)
+             if (System.Web.HttpContext.Current.Request.Cookies["userinfo"] != null && TicketUserId > 0)
             {
-                return System.Web.HttpContext.Current.Server.UrlDecode(System.Web.HttpContext.Current.Request.Cookies["userinfo"]["roles"]);
+                return UsersHelper.GetUserRolesString(TicketUserId);
             }
             return "";
                
+        }
+    }
+
+    /// <summary>
+    /// 登录时签发的票据（已加密签名）中的用户id，没有有效票据时为-1
+    /// </summary>
+    private static int TicketUserId
+    {
+        get
+        {
+            HttpCookie auth = System.Web.HttpContext.Current.Request.Cookies[FormsAuthentication.FormsCookieName];
+            FormsAuthenticationTicket ticket = null;
+            if (auth != null && !string.IsNullOrEmpty(auth.Value))
+            {
+                try
+                {
+                    ticket = FormsAuthentication.Decrypt(auth.Value);
+                }
+                catch (ArgumentException)
+                {
+                }
+            }
+            int uid;
+            if (ticket == null || ticket.Expired || !int.TryParse(ticket.Name, out uid))
+            {
+                return -1;
+            }
+            return uid;
         }
     }
 

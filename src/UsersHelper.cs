@@ -437,7 +437,7 @@ end
             HttpContext.Current.Response.Cookies["userinfo"]["displayname"] = HttpContext.Current.Server.UrlEncode(r["displayname"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["deptname"] = HttpContext.Current.Server.UrlEncode(r["Department"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["roles"] = HttpContext.Current.Server.UrlEncode(roles);
-            HttpContext.Current.Response.Cookies["userinfo"]["password"] = HttpContext.Current.Server.UrlEncode(Helper.SimpleEncryptStr(password));
+            HttpContext.Current.Response.Cookies["userinfo"]["password"] = "";
             HttpContext.Current.Response.Cookies["userinfo"].Expires = System.DateTime.Now.AddDays(2);
 
             string appPath = "/";
@@ -502,7 +502,7 @@ end
             HttpContext.Current.Response.Cookies["userinfo"]["deptname"] = HttpContext.Current.Server.UrlEncode(r["Department"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["displayname"] = HttpContext.Current.Server.UrlEncode(r["displayname"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["roles"] = HttpContext.Current.Server.UrlEncode(roles);
-            HttpContext.Current.Response.Cookies["userinfo"]["password"] = HttpContext.Current.Server.UrlEncode(Helper.SimpleEncryptStr(password));
+            HttpContext.Current.Response.Cookies["userinfo"]["password"] = "";
             HttpContext.Current.Response.Cookies["userinfo"].Expires = System.DateTime.Now.AddDays(2);
 
             string appPath = "/";
@@ -701,7 +701,7 @@ end
         return  UpdateUser(uid, username,
          password, email, department,
          displayname, tel, fax, office,
-         title, staffcode, avtor, sex, intro,false,false,false);
+         title, staffcode, avtor, sex, intro,null,null,null);
     }
 
      /// <summary>
@@ -711,7 +711,7 @@ end
     public static int UpdateUser(int uid, string username,
         string password, string email, string department,
         string displayname, string tel, string fax, string office,
-        string title, string staffcode, string avtor, string sex, string intro ,bool ismgr,bool issec,bool isstaff )
+        string title, string staffcode, string avtor, string sex, string intro ,bool? ismgr,bool? issec,bool? isstaff )
     {
         bool changepassword = false;
         string sql = "";
@@ -745,9 +745,9 @@ end
                               new SqlParameter ("@avtor" ,avtor), 
                               new SqlParameter ("@sex" ,sex), 
                               new SqlParameter("@intro",intro),
-                              new SqlParameter("@ismgr",ismgr),
-                              new SqlParameter("@issec",issec),
-                              new SqlParameter("@isstaff",isstaff),            
+                              new SqlParameter("@ismgr",(object)ismgr ?? DBNull.Value),
+                              new SqlParameter("@issec",(object)issec ?? DBNull.Value),
+                              new SqlParameter("@isstaff",(object)isstaff ?? DBNull.Value),            
                                new SqlParameter("@uid", uid),
                               
                               };
@@ -767,7 +767,10 @@ Office=@office,
 title=@title,
 avtor=@avtor,
 sex=@sex,
-intro=@intro 
+intro=@intro,
+ismgr=coalesce(@ismgr,ismgr),
+issec=coalesce(@issec,issec),
+isstaff=coalesce(@isstaff,isstaff)
 
 where uid=@uid;
  
@@ -791,7 +794,10 @@ title=@title,
 avtor=@avtor,
 staffcode=@staffcode,
 sex=@sex,
-intro=@intro 
+intro=@intro,
+ismgr=coalesce(@ismgr,ismgr),
+issec=coalesce(@issec,issec),
+isstaff=coalesce(@isstaff,isstaff)
 where uid=@uid; 
 select  @uid
 
@@ -826,7 +832,8 @@ select  @uid
     /// <param name="uid"></param>
     /// <param name="oldpwd"></param>
     /// <param name="newpwd"></param>
-    public static void ChangePwd(int uid, string oldpwd, string newpwd)
+    /// <returns>uid，旧密码错误时为-1</returns>
+    public static int ChangePwd(int uid, string oldpwd, string newpwd)
     {
         string sql = @"
             
@@ -849,7 +856,7 @@ end
             new SqlParameter ("@newpwd",Helper.Encrypt(newpwd))
         };
 
-        DBHelper.Instance.ExeNonquery(sql, parms);
+        return int.Parse(DBHelper.Instance.ExeScalar(sql, parms).ToString());
     }
     /// <summary>
     /// 获取用户通过电子邮件地址
@@ -888,12 +895,12 @@ end
 
             if (appPath == "/")
             {
-                url = "http://" + context.Request.Url.Host + ":" + context.Request.Url.Port + "/chagepwd.aspx?uid=" + uid + "&code=" + code;
+                url = "http://" + Helper.GetWebconfig("host") + "/chagepwd.aspx?uid=" + uid + "&code=" + code;
             }
             else
             {
                 if (!appPath.EndsWith("/")) appPath += "/";
-                url = "http://" + context.Request.Url.Host + ":" + context.Request.Url.Port + appPath + "chagepwd.aspx?uid=" + uid + "&code=" + code;
+                url = "http://" + Helper.GetWebconfig("host") + appPath + "chagepwd.aspx?uid=" + uid + "&code=" + code;
 
             }
 
@@ -925,10 +932,16 @@ end
     /// <returns></returns>
     public static bool GetPwd(int uid, string code, string password)
     {
-        string sql = @" select count(*)  from users_getpwd where uid=" + uid + " and display=@code and createdate>=dateadd(hh,-48,getdate())    ";//验证码是6位随机数字非hash值，所以此处要验证数字转换是否成功
-        SqlParameter[] parms = { new SqlParameter("@code", int.Parse(code)) };
-        if (int.Parse(DBHelper.Instance.ExeScalar(sql, parms).ToString()) <= 0)
+        string sql = @" select count(*)  from users_getpwd where uid=" + uid + " and display=@code and tries<5 and createdate>=dateadd(hh,-48,getdate())    ";//验证码是6位随机数字非hash值，所以此处要验证数字转换是否成功；错5次后作废
+        int number;
+        if (!int.TryParse(code, out number))
             return false;
+        SqlParameter[] parms = { new SqlParameter("@code", number) };
+        if (int.Parse(DBHelper.Instance.ExeScalar(sql, parms).ToString()) <= 0)
+        {
+            DBHelper.Instance.ExeNonquery("update users_getpwd set tries=tries+1 where uid=@uid", new SqlParameter[] { new SqlParameter("@uid", uid) });
+            return false;
+        }
         sql = @"
             update users_users set password=@password where uid=" + uid + @" 
              delete from users_getpwd where uid=" + uid + @" ; 
@@ -966,6 +979,8 @@ end
            SqlCommand com = new SqlCommand();
            com.Connection = con;
            con.Open();
+           try
+           {
          foreach (ADUserInfo u in users)
          {
              com.CommandText = @"
@@ -993,7 +1008,11 @@ end
             com.ExecuteNonQuery();
             com.Parameters.Clear();
         }
+           }
+           finally
+           {
         con.Close();
+           }
 
     }
 

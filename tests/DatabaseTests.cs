@@ -31,7 +31,7 @@ public class DatabaseTests
         WebHost.FollowCookies();
         Assert.Equal(uid, UserHelper.GetUserId);
         Assert.Equal("reg_amy", UserHelper.GetUserName);
-        Assert.Equal("pw", UserHelper.Password);
+        Assert.Equal("", UserHelper.Password);
         Assert.Equal(-1, Register("REG_AMY", "other"));
     }
 
@@ -65,6 +65,7 @@ public class DatabaseTests
         Assert.Equal("login_cy", UserHelper.GetLoginName);
         Assert.Equal("IT", UserHelper.GetDeptname);
         Assert.Equal(uid, UserHelper.GetUserId);
+        Assert.Equal("", UserHelper.GetPwd);
     }
 
     [Fact]
@@ -147,8 +148,11 @@ public class DatabaseTests
         Assert.Equal("Ops", row["Department"]);
         Assert.Equal("S9", row["staffcode"]);
         Assert.Equal(uid, UsersHelper.Login("upd_max", "old"));
-        UsersHelper.UpdateUser(uid, "upd_max", "new", "", "", "", "", "", "", "", "", "", "", "", false, false, false);
+        UsersHelper.UpdateUser(uid, "upd_max", "new", "", "", "", "", "", "", "", "", "", "", "", true, false, true);
         Assert.Equal("upd_max", User(uid)["displayname"]);
+        Assert.Equal(true, User(uid)["ismgr"]);
+        UsersHelper.UpdateUser(uid, "upd_max", "", "", "", "", "", "", "", "", "", "", "", "");
+        Assert.Equal(true, User(uid)["isstaff"]);
         Assert.Equal(-1, UsersHelper.Login("upd_max", "old"));
         Assert.Equal(uid, UsersHelper.Login("upd_max", "new"));
     }
@@ -157,9 +161,9 @@ public class DatabaseTests
     public void ChangePwdNeedsTheOldPassword()
     {
         int uid = Register("pwd_ned", "one");
-        UsersHelper.ChangePwd(uid, "wrong", "two");
+        Assert.Equal(-1, UsersHelper.ChangePwd(uid, "wrong", "two"));
         Assert.Equal(uid, UsersHelper.Login("pwd_ned", "one"));
-        UsersHelper.ChangePwd(uid, "one", "two");
+        Assert.Equal(uid, UsersHelper.ChangePwd(uid, "one", "two"));
         Assert.Equal(-1, UsersHelper.Login("pwd_ned", "one"));
         Assert.Equal(uid, UsersHelper.Login("pwd_ned", "two"));
     }
@@ -175,6 +179,12 @@ public class DatabaseTests
         Assert.True(UsersHelper.GetPwd(uid, "222222", "two"));
         Assert.Equal(uid, UsersHelper.Login("code_oz", "two"));
         Assert.False(UsersHelper.GetPwd(uid, "222222", "three"));
+        DBHelper.Instance.ExeNonquery("insert into users_getpwd(uid,display) values(@uid,444444)", new[] { new SqlParameter("@uid", uid) });
+        for (int i = 0; i < 5; i++)
+        {
+            Assert.False(UsersHelper.GetPwd(uid, "55555" + i, "three"));
+        }
+        Assert.False(UsersHelper.GetPwd(uid, "444444", "three"));
     }
 
     [Fact]
@@ -206,6 +216,8 @@ public class DatabaseTests
         DataSet last = DBHelper.Instance.ExeDataSet(Helper.PrepareSql("select * from users_users order by username desc", 3, 2, ref total));
         Assert.Equal(new[] { "page_1" }, Names(last.Tables[0]));
         Assert.Equal(5, last.Tables[1].Rows[0][0]);
+        DataSet quoted = DBHelper.Instance.ExeDataSet(Helper.PrepareSql("select * from users_users where username<>'page_5' order by username desc", 1, 2, ref total));
+        Assert.Equal(new[] { "page_4", "page_3" }, Names(quoted.Tables[0]));
     }
 
     [Fact]

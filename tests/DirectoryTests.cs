@@ -20,6 +20,8 @@ public class DirectoryTests
         Assert.Equal("jdoe@example.com", user.Email);
         Assert.Equal("Room 101", user.Office);
         Assert.Equal("555-0101", user.Tel);
+        Assert.Equal("555-0109", user.Fax);
+        Assert.Equal("Springfield", user.City);
         Assert.Equal("IT", user.Department);
         Assert.Equal("Engineer", user.Title);
         Assert.Equal("Example", user.Company);

@@ -20,6 +20,7 @@ public class HelperTests
         Assert.False(Helper.IsUseAd);
         Assert.True(Helper.IsSendmail);
         Assert.Equal("1", Helper.GetWebconfig("isusenetsendmail"));
+        Assert.Null(Helper.GetWebconfig("nosuchkey"));
         Assert.Contains("127.0.0.1,14330", Helper.GetCon());
     }
 

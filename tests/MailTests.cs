@@ -103,7 +103,7 @@ public class MailTests
         Assert.True(UsersHelper.SendCode(email));
         string mail = Mail().Single();
         Assert.Contains(email, mail);
-        Match link = Regex.Match(mail, "href=(http://[^ ]+/chagepwd\\.aspx\\?uid=(\\d+)&code=(\\d{6}))");
+        Match link = Regex.Match(mail, "href=(http://127\\.0\\.0\\.1:8080/chagepwd\\.aspx\\?uid=(\\d+)&code=(\\d{6}))");
         Assert.True(link.Success, mail);
         Assert.Equal(uid.ToString(), link.Groups[2].Value);
         Assert.Equal(1, (int)DBHelper.Instance.ExeScalar("select count(*) from users_getpwd where uid=" + uid + " and display=" + link.Groups[3].Value, null));

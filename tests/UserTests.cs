@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Specialized;
 using System.Web;
 using System.Web.Security;
@@ -16,14 +17,13 @@ public class UserTests
     [Fact]
     public void SignedInUserComesFromTheCookie()
     {
-        WebHost.Request("default.aspx", "", Cookie + HttpUtility.UrlEncode(Helper.SimpleEncryptStr("pw1")));
+        WebHost.Request("default.aspx", "", Cookie + HttpUtility.UrlEncode(Helper.SimpleEncryptStr("pw1")) + Ticket(7));
         Assert.Equal("jdoe", UserHelper.GetLoginName);
         Assert.Equal("John Doe", UserHelper.GetUserName);
         Assert.Equal("IT", UserHelper.GetDeptname);
         Assert.Equal("EXAMPLE", UserHelper.GetDomain);
         Assert.Equal(7, UserHelper.GetUserId);
         Assert.True(UserHelper.IsAuth);
-        Assert.Equal("Admin;Editor", UserHelper.Role);
         Assert.Equal(Helper.SimpleEncryptStr("pw1"), UserHelper.GetPwd);
         Assert.Equal("pw1", UserHelper.Password);
     }
@@ -38,16 +38,31 @@ public class UserTests
         Assert.False(UserHelper.IsAuth);
         Assert.Equal("", UserHelper.Role);
         Assert.False(UserHelper.IsInRole("admin"));
+
+        WebHost.Request("default.aspx", "", Cookie + "; " + FormsAuthentication.FormsCookieName + "=0A1B");
+        Assert.False(UserHelper.IsAuth);
+        Assert.Equal("", UserHelper.Role);
+        Assert.False(UserHelper.IsInRole("admin"));
     }
 
     [Fact]
-    public void RoleChecksIgnoreCase()
+    public void RoleChecksIgnoreCaseAndTakeTheRolesOfTheSignedUser()
     {
-        WebHost.Request("default.aspx", "", Cookie);
-        Assert.True(UserHelper.IsInRole("ADMIN"));
-        Assert.False(UserHelper.IsInRole("Guest"));
-        Assert.True(UserHelper.IsInAnyRoles("Guest;editor"));
-        Assert.False(UserHelper.IsInAnyRoles("Guest;Owner"));
+        WebHost.Request();
+        int uid = UsersHelper.AddUser("role_" + Guid.NewGuid().ToString("N"), "pw", "", "", "", "", "", "", "", "", "", "", "");
+        UsersHelper.UpdateUserRoles(uid, new[] { "Guest", "Editor" });
+        WebHost.Request("default.aspx", "", Cookie + Ticket(uid));
+        Assert.Equal("Guest;Editor", UserHelper.Role);
+        Assert.False(UserHelper.IsInRole("ADMIN"));
+        Assert.True(UserHelper.IsInRole("guest"));
+        Assert.True(UserHelper.IsInAnyRoles("Owner;EDITOR"));
+        Assert.False(UserHelper.IsInAnyRoles("Admin;Owner"));
+    }
+
+    private static string Ticket(int uid)
+    {
+        WebHost.Request();
+        return "; " + FormsAuthentication.FormsCookieName + "=" + FormsAuthentication.Encrypt(new FormsAuthenticationTicket(1, uid.ToString(), DateTime.Now, DateTime.Now.AddDays(1), true, ""));
     }
 
     [Fact]
@@ -84,10 +99,11 @@ public class UserTests
     public void ListBoxTakesPostedSelectionAddedAndRemovedItems()
     {
         xListBox box = ListBox();
-        NameValueCollection post = new NameValueCollection { { "roles", "2" }, { "roles", "3" }, { "roles_REMOVED", "1" }, { "roles_ADDED", "Owner|4,Editor|2" } };
+        NameValueCollection post = new NameValueCollection { { "roles", "2" }, { "roles", "3" }, { "roles", "5" }, { "roles_REMOVED", "1" }, { "roles_ADDED", "Owner|4,Editor|2,Doe, Jane|5" } };
         Assert.True(((IPostBackDataHandler)box).LoadPostData("roles", post));
-        Assert.Equal(new[] { "2", "3", "4" }, Values(box, false));
-        Assert.Equal(new[] { "2", "3" }, Values(box, true));
+        Assert.Equal(new[] { "2", "3", "4", "5" }, Values(box, false));
+        Assert.Equal(new[] { "2", "3", "5" }, Values(box, true));
+        Assert.Equal("Doe, Jane", box.Items[3].Text);
     }
 
     [Fact]
@@ -103,6 +119,7 @@ public class UserTests
 
         post = new NameValueCollection { { "roles_REMOVED", "" }, { "roles_ADDED", "" } };
         Assert.True(((IPostBackDataHandler)box).LoadPostData("roles", post));
+        Assert.Empty(Values(box, true));
     }
 
     private static xListBox ListBox()

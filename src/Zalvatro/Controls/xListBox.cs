@@ -60,6 +60,7 @@ namespace Zalvatro.Controls
                 if (SelectedIndex != -1)
                 {
                     flag = true;
+                    ClearSelection();
                 }
             }
             else
@@ -152,6 +153,16 @@ namespace Zalvatro.Controls
                     string item = addedItemArray[i];
                     string[] items = item.Split('|'); //decompor objeto/valor
 
+                    //trecho sem valor: o texto continha vírgula, junta-lo ao trecho seguinte
+                    if (items.Length < 2)
+                    {
+                        if (i + 1 < addedItemArray.Length)
+                        {
+                            addedItemArray[i + 1] = item + "," + addedItemArray[i + 1];
+                        }
+                        continue;
+                    }
+
                     //verificar duplicidades de itens
                     ListItem li = Items.FindByValue(items[1]);
 
@@ -160,13 +171,15 @@ namespace Zalvatro.Controls
                         string text = items[0];
                         string value = items[1];
                         ListItem newItem = new ListItem(text, value);
+                        //manter a seleção postada do item novo
+                        newItem.Selected = data != null && Array.IndexOf(data, value) >= 0;
                         Items.Add(newItem);
                         addedIndex++;
                     }
                 }
 
-                //indica alteração somente quando algum item novo foi incluído
-                flag = addedIndex > -1 ? true : false;
+                //indica alteração também quando algum item novo foi incluído
+                flag = addedIndex > -1 ? true : flag;
             }
 
             return flag;
