@@ -185,9 +185,10 @@ public class UserHelper
     {
         get
         {
-             if (System.Web.HttpContext.Current.Request.Cookies["userinfo"] != null && TicketUserId > 0)
+            int uid = TicketUserId;
+             if (System.Web.HttpContext.Current.Request.Cookies["userinfo"] != null && uid > 0)
             {
-                return UsersHelper.GetUserRolesString(TicketUserId);
+                return UsersHelper.GetUserRolesString(uid);
             }
             return "";
                
