@@ -52,14 +52,14 @@ namespace Zalvatro.Controls
             string[] data = postCollection.GetValues(postDataKey);
 
             //1.2. Variável de controle
-            bool flag = false;
+            bool changed = false;
 
             //1.3. Tratamento para quando nenhum valor foi postado
             if (data == null)
             {
                 if (SelectedIndex != -1)
                 {
-                    flag = true;
+                    changed = true;
                     ClearSelection();
                 }
             }
@@ -68,11 +68,11 @@ namespace Zalvatro.Controls
                 //1.4. Processamento de seleção única (ComboBox)
                 if (SelectionMode == ListSelectionMode.Single && data != null)
                 {
-                    int flag3 = FindByValueInternal(data[0]);
-                    if (SelectedIndex != flag3)
+                    int postedIndex = FindByValueInternal(data[0]);
+                    if (SelectedIndex != postedIndex)
                     {
-                        SelectedIndex = flag3;
-                        flag = true;
+                        SelectedIndex = postedIndex;
+                        changed = true;
                     }
                 }
 
@@ -107,16 +107,16 @@ namespace Zalvatro.Controls
                         if (upcomingIndex != selectedIndex)
                         {
                             Items[j].Selected = true;
-                            flag = true;
+                            changed = true;
                         }
                     }
                 }
                 else
                 {
-                    flag = true;
+                    changed = true;
                 }
 
-                if (flag)
+                if (changed)
                 {
                     SelectInternal(upcomingIndices);
                 }
@@ -135,7 +135,7 @@ namespace Zalvatro.Controls
                     ListItem li = Items.FindByValue(removedItemArray[i]);
                     Items.Remove(li);
                 }
-                flag = true;
+                changed = true;
             }
 
             //PASSO 2. INCLUIR ITENS, CASO SOLICITADO VIA HIDDENFIELD
@@ -179,10 +179,10 @@ namespace Zalvatro.Controls
                 }
 
                 //indica alteração também quando algum item novo foi incluído
-                flag = addedIndex > -1 ? true : flag;
+                changed = addedIndex > -1 ? true : changed;
             }
 
-            return flag;
+            return changed;
         }
 
 
