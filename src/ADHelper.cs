@@ -49,38 +49,37 @@ public class ADHelper
     public static ADUserInfo GetAdUser(string samaccountname)
     {
         ADUserInfo adinfo = new ADUserInfo();
-        string domainn = "";
+        string domain = "";
         string admin = "";
         string password = "";
         string ldap = "";
         string line;
         string domainlist = "";
         FileStream fs = new FileStream(System.Web.HttpContext.Current.Server.MapPath("~/app_data/ad.xml"), FileMode.OpenOrCreate, FileAccess.Read);
-        StreamReader m_streamReader = new StreamReader(fs);
-        while ((line = m_streamReader.ReadLine()) != null)
+        StreamReader streamReader = new StreamReader(fs);
+        while ((line = streamReader.ReadLine()) != null)
         {
             if (line != "")
             {
                 domainlist += line + "$";
             }
         }
-        m_streamReader.Close();
-        string domainlist2 = domainlist;
+        streamReader.Close();
         string[] domains;
 
         DirectoryEntry aEntry;
         DirectorySearcher ds;
         SearchResult oResult;
-        foreach (string row in domainlist2.Split('$'))
+        foreach (string row in domainlist.Split('$'))
         {
             if (row != "")
             {
                 domains = row.Split(';');
                 ldap = domains[0].Trim();
-                domainn = domains[1].Trim();
+                domain = domains[1].Trim();
                 admin = domains[2].Trim();
                 password = domains[3].Trim();
-                aEntry = new DirectoryEntry("LDAP://" + ldap, domainn + "\\" + admin, password, AuthenticationTypes.Secure);
+                aEntry = new DirectoryEntry("LDAP://" + ldap, domain + "\\" + admin, password, AuthenticationTypes.Secure);
                 ds = new DirectorySearcher(aEntry);
                 ds.PageSize = 250;
                 ds.Filter = "(&(objectClass=user)(objectCategory=person)(|(samaccountname=" + EscapeLdapFilter(samaccountname) + ")))";
@@ -126,38 +125,37 @@ public class ADHelper
         {
 
             List<ADUserInfo> lisUserinfo = new List<ADUserInfo>();
-            string domainn = "";
+            string domain = "";
             string admin = "";
             string password = "";
             string ldap = "";
             string line;
             string domainlist = "";
             FileStream fs = new FileStream(System.Web.HttpContext.Current.Server.MapPath("~/app_data/ad.xml"), FileMode.OpenOrCreate, FileAccess.Read);
-            StreamReader m_streamReader = new StreamReader(fs);
-            while ((line = m_streamReader.ReadLine()) != null)
+            StreamReader streamReader = new StreamReader(fs);
+            while ((line = streamReader.ReadLine()) != null)
             {
                 if (line != "")
                 {
                     domainlist += line + "$";
                 }
             }
-            m_streamReader.Close();
-            string domainlist2 = domainlist;
+            streamReader.Close();
             string[] domains;
 
             DirectoryEntry aEntry;
             DirectorySearcher ds;
             SearchResultCollection users;
-            foreach (string row in domainlist2.Split('$'))
+            foreach (string row in domainlist.Split('$'))
             {
                 if (row != "")
                 {
                     domains = row.Split(';');
                     ldap = domains[0].Trim();
-                    domainn = domains[1].Trim();
+                    domain = domains[1].Trim();
                     admin = domains[2].Trim();
                     password = domains[3].Trim();
-                    aEntry = new DirectoryEntry("LDAP://" + ldap, domainn + "\\" + admin, password, AuthenticationTypes.Secure);
+                    aEntry = new DirectoryEntry("LDAP://" + ldap, domain + "\\" + admin, password, AuthenticationTypes.Secure);
                     ds = new DirectorySearcher(aEntry);
                     ds.PageSize = 250;
                     ds.Filter = "(&(objectClass=user)(objectCategory=person)(|(DisplayName=" + EscapeLdapFilter(givenname) + "*)))";
