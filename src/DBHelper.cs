@@ -55,8 +55,7 @@ public class DBHelper
         using (SqlCommand com = CreateCommand(con, sql, parms))
         {
             con.Open();
-            object o = com.ExecuteScalar();
-            return o;
+            return com.ExecuteScalar();
         }
     }
 
@@ -77,8 +76,7 @@ public class DBHelper
         using (SqlCommand com = CreateCommand(con, sql, parms))
         {
             con.Open();
-            int n = com.ExecuteNonQuery();
-            return n;
+            return com.ExecuteNonQuery();
         }
     }
 }
