@@ -227,8 +227,7 @@ public class UserHelper
     {
         string myrole = UserHelper.Role.ToLower(); 
         string[] roleallow = myrole.Split(';');
-        string rolecheck = rolelists;
-        string[] rolecheckarr = rolecheck.Split(';');
+        string[] rolecheckarr = rolelists.Split(';');
         foreach (string r in roleallow)
         {
             if (!string.IsNullOrEmpty(r))

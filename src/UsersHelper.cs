@@ -39,7 +39,7 @@ public class UsersHelper
         try
         {
             HttpContext.Current.Response.Cookies["userinfo"].Path= appPath;
-            HttpContext.Current.Response.Cookies["userinfo"].Expires = System.DateTime.Now.AddDays(-1); ;
+            HttpContext.Current.Response.Cookies["userinfo"].Expires = System.DateTime.Now.AddDays(-1);
             HttpContext.Current.Response.Cookies[FormsAuthentication.FormsCookieName].Path = appPath;
             HttpContext.Current.Response.Cookies[FormsAuthentication.FormsCookieName].Expires = System.DateTime.Now.AddDays(-1);
         }
@@ -158,14 +158,13 @@ select  uid  from users_users where username=@username and adpath=@adpath
             DataRow r = user.Rows[0];
 
             userid = int.Parse(r["uid"].ToString());
-            string RolesString = GetUserRolesString(userid);
 
             HttpContext.Current.Response.Cookies["userinfo"]["userid"] = userid.ToString();
             HttpContext.Current.Response.Cookies["userinfo"]["username"] = HttpContext.Current.Server.UrlEncode(r["username"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["avtor"] = HttpContext.Current.Server.UrlEncode(r["avtor"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["displayname"] = HttpContext.Current.Server.UrlEncode(r["displayname"].ToString());
             HttpContext.Current.Response.Cookies["userinfo"]["deptname"] = HttpContext.Current.Server.UrlEncode(r["Department"].ToString());
-            HttpContext.Current.Response.Cookies["userinfo"]["roles"] = HttpContext.Current.Server.UrlEncode(RolesString);
+            HttpContext.Current.Response.Cookies["userinfo"]["roles"] = HttpContext.Current.Server.UrlEncode(roles);
             HttpContext.Current.Response.Cookies["userinfo"]["password"] = "";
             HttpContext.Current.Response.Cookies["userinfo"].Expires = System.DateTime.Now.AddDays(2);
 
@@ -881,7 +880,6 @@ end
         string sql = "select uid,username from users_users where email=@email";
         SqlParameter[] parms = { new SqlParameter("@email", email) };
         DataTable dt = DBHelper.Instance.ExeDataSet(sql, parms).Tables[0];
-        HttpContext context = HttpContext.Current;
         if (dt.Rows.Count > 0)
         {
             #region
