@@ -231,7 +231,7 @@ SELECT @TotalNum
         DataTableReader dr = dt.CreateDataReader();
         while (dr.Read())
         {
-            ListItem item = new ListItem(dr.GetString(0).ToString(), dr.GetString(1).ToString());
+            ListItem item = new ListItem(dr.GetString(0), dr.GetString(1));
             lc.Items.Add(item);
         }
     }
@@ -982,11 +982,9 @@ SELECT @TotalNum
 
         email = FormatEmail(email);
 
-        string rmail = "";
         foreach (string s in email.Split(';'))
         {
             Jmail.AddRecipient(s, s, "");
-            rmail = rmail + s + ",";
         }
 
         Jmail.Charset = "UTF-8";//邮件编码
