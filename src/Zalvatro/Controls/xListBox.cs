@@ -179,7 +179,10 @@ namespace Zalvatro.Controls
                 }
 
                 //indica alteração também quando algum item novo foi incluído
-                changed = addedIndex > -1 ? true : changed;
+                if (addedIndex > -1)
+                {
+                    changed = true;
+                }
             }
 
             return changed;
