@@ -1011,38 +1011,31 @@ SELECT @TotalNum
     {
         string rmail = "";
         email = FormatEmail(email);
-        try
-        {
-            //邮箱格式化，加样式
-            rmail = email.Replace(";", ",");
+        //邮箱格式化，加样式
+        rmail = email.Replace(";", ",");
 
-            //发送邮件
-            SmtpClient smtpclient = new SmtpClient();
-            MailMessage message = new MailMessage();
-            MailAddress fromAddress = new MailAddress(mail, friendlyname);
-            smtpclient.Host = smtp;//设置发件人SMTP服务器
-            smtpclient.Port = port;
-            //设置你的邮箱验证，新浪的必须输入pop3验证
-            System.Net.NetworkCredential basicCredential1 = new System.Net.NetworkCredential(username, password);
-            smtpclient.UseDefaultCredentials = false;
+        //发送邮件
+        SmtpClient smtpclient = new SmtpClient();
+        MailMessage message = new MailMessage();
+        MailAddress fromAddress = new MailAddress(mail, friendlyname);
+        smtpclient.Host = smtp;//设置发件人SMTP服务器
+        smtpclient.Port = port;
+        //设置你的邮箱验证，新浪的必须输入pop3验证
+        System.Net.NetworkCredential basicCredential1 = new System.Net.NetworkCredential(username, password);
+        smtpclient.UseDefaultCredentials = false;
 
-            smtpclient.Credentials = basicCredential1;
-            message.From = fromAddress;
+        smtpclient.Credentials = basicCredential1;
+        message.From = fromAddress;
 
-            //把要发送的邮箱列表写上，用逗号分开.最多能150个，只能这么多了，普通尝尝是不让一次群发的。最多能让对方的邮箱显示 10个邮箱的地址。多了 就成密送了
-            message.To.Add(rmail);
-            message.Subject = title;
+        //把要发送的邮箱列表写上，用逗号分开.最多能150个，只能这么多了，普通尝尝是不让一次群发的。最多能让对方的邮箱显示 10个邮箱的地址。多了 就成密送了
+        message.To.Add(rmail);
+        message.Subject = title;
 
-            message.IsBodyHtml = true;
-            message.Body = content;
-            smtpclient.Send(message);
-            message.Dispose();
-            smtpclient.Dispose();
-        }
-        catch (Exception e)
-        {
-            throw;
-        }
+        message.IsBodyHtml = true;
+        message.Body = content;
+        smtpclient.Send(message);
+        message.Dispose();
+        smtpclient.Dispose();
     }
 
     public static string Pagination(int recordcount, int pagesize, int currentpage, string url)
