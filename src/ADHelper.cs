@@ -108,12 +108,26 @@ public class ADHelper
                     adinfo.Title = GetProperty(oResult, "Title");
                     adinfo.Department = GetProperty(oResult, "Department");
                     adinfo.Company = GetProperty(oResult, "Company");
-                    ds.Dispose();
+                    try
+                    {
+                        ds.Dispose();
+                    }
+                    catch
+                    {
+
+                    }
                     aEntry.Dispose();
                     return adinfo;
 
                 }
-                ds.Dispose();
+                try
+                {
+                    ds.Dispose();
+                }
+                catch
+                {
+
+                }
                 aEntry.Dispose();
             }
         }
@@ -200,7 +214,14 @@ public class ADHelper
                         }
                         users.Dispose();
                     }
-                    ds.Dispose();
+                    try
+                    {
+                        ds.Dispose();
+                    }
+                    catch
+                    {
+
+                    }
                     aEntry.Dispose();
                 }
             }
